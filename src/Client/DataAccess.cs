@@ -6,6 +6,7 @@ using Opc.Ua;
 using Opc.Ua.Client;
 using Opc.Ua.Com;
 using UAWrapper.Utilities;
+using ServiceResult = UAWrapper.Utilities.ServiceResult;
 
 namespace UAWrapper.UAClient
 {

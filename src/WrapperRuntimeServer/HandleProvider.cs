@@ -39,18 +39,15 @@ namespace UAWrapper.RuntimeServer
 						m_handleToValue.Add(m_nextHandle, handleValue);
 						
 						// reset next handle if its bigger than the maximum handle
-						if (m_nextHandle == m_maximumHandles)
-						{
-							m_nextHandle = 1;
-						}
-
-						return m_nextHandle++;
+						int handle = m_nextHandle;
+						m_nextHandle = m_nextHandle == m_maximumHandles ? 1 : m_nextHandle + 1;
+						return handle;
 					}
 
 					// reset next handle if its bigger than the maximum handle
 					if (m_nextHandle == m_maximumHandles)
 					{
-						m_nextHandle = 1;
+						m_nextHandle = 0;
 					}
 
 					m_nextHandle++;

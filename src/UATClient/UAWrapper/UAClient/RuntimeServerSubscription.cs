@@ -3,7 +3,6 @@ using System;
 using Opc.Ua;
 using Opc.Ua.Client;
 using Opc.Ua.Com;
-using UAWrapper.SessionTracing;
 using System.Threading;
 
 namespace UAWrapper.UAClient

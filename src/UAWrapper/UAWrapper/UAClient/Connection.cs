@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UAWrapper.Utilities;
 using Opc.Ua;
 using Opc.Ua.Client;
+using ServiceResult = Opc.Ua.ServiceResult;
 
 namespace UAWrapper.UAClient
 {

@@ -3,6 +3,7 @@ using System.Text;
 using System.Threading;
 using UAWrapper.Utilities;
 using Opc.Ua;
+using Opc.Ua.Client;
 
 namespace UAWrapper.UAClient
 {

@@ -103,7 +103,7 @@ namespace UAWrapper.RuntimeServer
                           && ((m_collection.m_elementType == NS2_BrowseModeConstants.NS2_BROWSEMODE_LEAF
                               && element.Type == ElementType.Branch)
                           || (m_collection.m_elementType == NS2_BrowseModeConstants.NS2_BROWSEMODE_NODE
-                              && element.Type == ElementType.Value))) {
+                              && element.Type == ElementType.Item))) {
                         m_currentElementIndex++;
                         continue;
                     }
