@@ -724,9 +724,9 @@ namespace UAWrapper.UAClient
                 ClientBase.ValidateDiagnosticInfos(diag, attributesToRead);
 
                 ServiceResults sr = new ServiceResults();
-                foreach (DataValue dataValue in results)
+                for (int i = 0; i < results.Count; i++)
                 {
-                    Opc.Ua.ServiceResult e = ClientBase.GetResult(results[0].StatusCode, 0, diag, rh);
+                    Opc.Ua.ServiceResult e = ClientBase.GetResult(results[i].StatusCode, i, diag, rh);
                     sr.AddResult(ServiceResultConverter.UAStatusToServiceResult(e.StatusCode.Code));
                 }
 

@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using Opc.Ua.Server;
 using Siemens.MELBOURNE_Lib;
@@ -164,6 +166,184 @@ namespace UAWrapper.Tests
                 Thread.Sleep(200);
             }
             Assert.NotNull(callback.Next(7, (value, quality) => 55.5.Equals(value) && quality == 192));
+        }
+
+        [Fact]
+        public void ReadOfAnUnknownNodeStillGivesTheOtherValues()
+        {
+            object[] result = Read(Connect(), "ns=2;s=Line1.Nothing", Temperature);
+
+            Assert.Equal(new object[] { null, 21.5 }, (object[])result[0]);
+            Assert.Equal(new short[] { 0, 192 }, (short[])result[2]);
+        }
+
+        [Fact]
+        public void NavigateDownUpAndToAnElement()
+        {
+            INSInfo2 info = Connect();
+            string position;
+
+            Assert.Equal(S_OK, info.ChangePosition("Line1", null, tagNS2_MoveDirection.NS2_DOWN));
+            Assert.Equal(S_OK, info.ChangePosition("Filler", null, tagNS2_MoveDirection.NS2_DOWN));
+            Assert.Equal(new[] { "ns=2;s=Line1.Filler.Speed:2" }, Browse(info, NS2_BrowseModeConstants.NS2_NOT_SET));
+            Assert.Equal(S_OK, info.ChangePosition(null, null, tagNS2_MoveDirection.NS2_UP));
+            info.GetPosition(null, null, out position);
+            Assert.Equal("ns=2;s=Line1", position);
+            Assert.Equal(S_OK, info.ChangePosition(null, null, tagNS2_MoveDirection.NS2_UP));
+            info.GetPosition(null, null, out position);
+            Assert.Equal("", position);
+            Assert.Equal(E_FAIL, info.ChangePosition(null, null, tagNS2_MoveDirection.NS2_UP));
+            Assert.Equal(unchecked((int)0xC0048101), info.ChangePosition("Nothing", null, tagNS2_MoveDirection.NS2_DOWN));
+
+            Assert.Equal(S_OK, info.ChangePosition("ns=2;s=Line1.Filler", null, tagNS2_MoveDirection.NS2_TO_ELEMENT));
+            Assert.Equal(S_OK, info.GetPosition(null, null, out position));
+            Assert.Equal("ns=2;s=Line1.Filler", position);
+        }
+
+        [Fact]
+        public void AttributesOfTheRootAndOfVariables()
+        {
+            INSInfo2 info = Connect();
+            object ids, types, descriptions, values, errors;
+
+            Assert.Equal(S_OK, info.QueryAttributeIDs("", null, 0, out ids, out types, out descriptions));
+            Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 100, 101, 102, 103, 5100 }, (int[])ids);
+            info.QueryAttributeIDs(Temperature, null, 0, out ids, out types, out descriptions);
+            Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 100, 101, 102, 103, 5100 }, ((int[])ids).OrderBy(id => id));
+            info.QueryAttributeIDs("ns=2;s=Line1.Count", null, 0, out ids, out types, out descriptions);
+            Assert.Empty(((int[])ids).Intersect(new[] { 100, 102, 103 }));
+            Assert.Contains(1, (int[])ids);
+
+            Assert.Equal(S_OK, info.GetDescription(Temperature, null, 0, new[] { 1, 2, 5, 100, 102, 103, 101 }, out values, out errors));
+            Assert.Equal(new object[] { (short)5, 21.5, 3, "degC", 100.0, 0.0, "Tank temperature" }, (object[])values);
+        }
+
+        [Fact]
+        public void NamesMapDisplayNamesToNodeIdsAndBack()
+        {
+            INSInfo2 info = Connect();
+            object names, addresses, serverNames, ids, errors;
+            info.ChangePosition("Line1", null, tagNS2_MoveDirection.NS2_DOWN);
+
+            Assert.Equal(1, info.GetRuntimeName(new[] { "Temperature", "Nothing" }, null, 1, out names, out errors));
+            Assert.Equal(new[] { Temperature, null }, (string[])names);
+            Assert.Equal(new[] { S_OK, unchecked((int)0xC0048101) }, (int[])errors);
+            info.LookupVar(new[] { "Temperature", "Running" }, null, 1, out serverNames, out addresses, out errors);
+            Assert.Equal(new[] { Temperature, Running }, (string[])addresses);
+            Assert.Equal(S_OK, info.GetElementName(new[] { Temperature }, out names, out ids, out errors));
+            Assert.Equal(new[] { Temperature }, (string[])names);
+        }
+
+        [Fact]
+        public void LookupGivesTypesRightsAndHandlesThatReadWriteAndRemoveUse()
+        {
+            IVar2 var = Connect();
+            object handles = null, names = new[] { Temperature, Running, "ns=2;s=Line1" }, types, rights, errors, values, qualities, infos, timestamps;
+
+            Assert.Equal(1, var.LookupVariables(ref handles, ref names, out types, out rights, out errors));
+            Assert.Equal(new short[] { 5, 11, 0 }, (short[])types);
+            Assert.Equal(new[] { 3, 1, 4 }, (int[])rights);
+            Assert.Equal(new[] { S_OK, S_OK, unchecked((int)0xC0048002) }, (int[])errors);
+            int[] serverHandles = ((int[])handles).Take(2).ToArray();
+
+            Assert.Equal(S_OK, var.WriteVar(null, new[] { serverHandles[0] }, new object[] { 12.5 }, out errors));
+            Assert.Equal(S_OK, var.ReadVar(null, serverHandles, 0, out values, out errors, out qualities, out infos, out timestamps));
+            Assert.Equal(new object[] { 12.5, true }, (object[])values);
+
+            Assert.Equal(S_OK, var.Remove(new[] { serverHandles[0] }, out errors));
+            Assert.Equal(E_FAIL, var.Remove(new[] { serverHandles[0] }, out errors));
+        }
+
+        [Fact]
+        public void RequestRatesFollowTheServersMinimumSampleRate()
+        {
+            IVar2 var = Connect();
+            object rates;
+
+            Assert.Equal(S_OK, var.CalculateRequestRates(new[] { 0, 750, 100000 }, out rates));
+            Assert.Equal(new[] { 200, 1000, 60000 }, (int[])rates);
+            Assert.Equal(E_FAIL, var.CalculateRequestRates(new[] { 500, -1 }, out rates));
+            Assert.Equal(new[] { 500, 0 }, (int[])rates);
+        }
+
+        [Fact]
+        public void CyclicReadsExtendShrinkAndCancel()
+        {
+            IVar2 var = Connect();
+            Callback callback = new Callback();
+            object errors;
+
+            int reqId = Subscribe(var, callback, 0, 500, new[] { Temperature }, new[] { 1 });
+            Assert.NotNull(callback.Next(1, (value, quality) => true));
+            Assert.Equal(reqId, Subscribe(var, callback, reqId, 500, new[] { "ns=2;s=Line1.Count" }, new[] { 2 }));
+            Assert.NotNull(callback.Next(2, (value, quality) => 0.Equals(value)));
+
+            Assert.Equal(S_OK, var.RemoveCyclicVariables(reqId, null, null, new[] { 1 }, out errors));
+            Write(var, Temperature, 33.0);
+            Write(var, "ns=2;s=Line1.Count", 5);
+            Assert.NotNull(callback.Next(2, (value, quality) => 5.Equals(value)));
+            Assert.Null(callback.Next(1, (value, quality) => true, 1200));
+
+            Assert.Equal(S_OK, var.Cancel(reqId));
+            Assert.Equal(E_FAIL, var.Cancel(reqId));
+        }
+
+        [Fact]
+        public void IdentitiesAndEndpoints()
+        {
+            string user = "<UserIdentity><UsernamePasswordIdentifier><Username>operator</Username><Password>{0}</Password></UsernamePasswordIdentifier></UserIdentity>";
+            INSInfo2 info = new RuntimeServer.RuntimeServer();
+
+            Connect(Configuration(identity: String.Format(user, "secret")));
+            Assert.Equal(unchecked((int)0xC0048005), info.ChangePosition(Configuration(identity: String.Format(user, "wrong")), null, tagNS2_MoveDirection.NS2_DOWN));
+
+            string store = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(Path.Combine(store, "certs"));
+            Directory.CreateDirectory(Path.Combine(store, "private"));
+            using (RSA key = RSA.Create(2048))
+            using (X509Certificate2 certificate = new CertificateRequest("CN=Operator", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1)))
+            {
+                File.WriteAllBytes(Path.Combine(store, "certs", "operator.der"), certificate.Export(X509ContentType.Cert));
+                File.WriteAllBytes(Path.Combine(store, "private", "Operator [" + certificate.Thumbprint + "].pfx"), certificate.Export(X509ContentType.Pfx, "pfx password"));
+            }
+            Connect(Configuration(identity: "<UserIdentity><CertificateIdentifier><StoreType>Directory</StoreType><StorePath>" + store
+                + "</StorePath><SubjectName>CN=Operator</SubjectName><Password>pfx password</Password></CertificateIdentifier></UserIdentity>"));
+            Directory.Delete(store, true);
+
+            // without a mode the SignAndEncrypt endpoint is chosen, which needs the application certificate that pki/own lacks
+            Assert.True(info.ChangePosition(Configuration(""), null, tagNS2_MoveDirection.NS2_DOWN) < 0);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void ConnectTwiceAndSubscribeTheFirst(object[] runtimeServers)
+        {
+            runtimeServers[0] = Connect();
+            runtimeServers[1] = Connect();
+            Subscribe((IVar2)runtimeServers[0], new Callback(), 0, 500, new[] { Temperature }, new[] { 1 });
+        }
+
+        private static void Release(object[] runtimeServers, int index)
+        {
+            runtimeServers[index] = null;
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+        }
+
+        [Fact]
+        public void ReleasingTheLastRuntimeServerClosesTheSharedConnection()
+        {
+            object[] runtimeServers = new object[2];
+            ConnectTwiceAndSubscribeTheFirst(runtimeServers);
+            Assert.Single(m_server.Sessions);
+            Assert.Single(m_server.Sessions[0].Subscriptions);
+
+            Release(runtimeServers, 0);
+            Assert.Single(m_server.Sessions);
+            Assert.Empty(m_server.Sessions[0].Subscriptions);
+
+            Release(runtimeServers, 1);
+            Assert.Empty(m_server.Sessions);
         }
     }
 }

@@ -48,6 +48,7 @@ namespace UAWrapper.UAClient
 
         internal void OnSessionClosing()
         {
+            m_dataAccessSessionProxy.OnSessionClosing();
             m_connectionProvider.UnregisterConnectionUser(m_namespaceMapper);
         }
         
