@@ -137,7 +137,7 @@ namespace Opc.Ua.Client
             results = new DataValueCollection();
             results.AddRange(nodesToRead.Select(Server.Read));
             diagnosticInfos = new DiagnosticInfoCollection();
-            return new ResponseHeader { Timestamp = DateTime.UtcNow };
+            return new ResponseHeader();
         }
 
         public ResponseHeader Write(object requestHeader, WriteValueCollection nodesToWrite, out StatusCodeCollection results, out DiagnosticInfoCollection diagnosticInfos)
@@ -146,7 +146,7 @@ namespace Opc.Ua.Client
             results = new StatusCodeCollection();
             results.AddRange(nodesToWrite.Select(Server.Write));
             diagnosticInfos = new DiagnosticInfoCollection();
-            return new ResponseHeader { Timestamp = DateTime.UtcNow };
+            return new ResponseHeader();
         }
 
         public bool AddSubscription(Subscription subscription)
@@ -320,7 +320,7 @@ namespace Opc.Ua.Client
         public bool PublishingEnabled { get; set; }
         public double CurrentPublishingInterval { get; private set; }
         public MonitoredItem DefaultItem { get; set; }
-        public Session Session { get; internal set; }
+        internal Session Session { get; set; }
 
         public IEnumerable<MonitoredItem> MonitoredItems
         {

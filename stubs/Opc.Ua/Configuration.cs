@@ -184,9 +184,9 @@ namespace Opc.Ua
         }
     }
 
+    /// <summary>Describes the server application; endpoints of one server share the same description.</summary>
     public class ApplicationDescription
     {
-        public string ApplicationUri { get; set; }
     }
 
     public class UserTokenPolicy

@@ -31,7 +31,7 @@ namespace Opc.Ua.Server
             {
                 server.m_namespaceUris.Append(uri.Value);
             }
-            ApplicationDescription description = new ApplicationDescription { ApplicationUri = server.m_namespaceUris.GetString(1) };
+            ApplicationDescription description = new ApplicationDescription();
             byte[] certificate = Encoding.UTF8.GetBytes(server.EndpointUrl);
             string[] tokens = ((string)root.Element("UserTokens") ?? "Anonymous").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (XElement endpoint in root.Elements("Endpoint"))
@@ -63,7 +63,7 @@ namespace Opc.Ua.Server
             return server;
         }
 
-        public string EndpointUrl { get; private set; }
+        internal string EndpointUrl { get; private set; }
 
         /// <summary>False while the server is off the network; it keeps its state.</summary>
         public bool Online

@@ -574,7 +574,6 @@ namespace Opc.Ua
     /// <summary>The header of a service response.</summary>
     public class ResponseHeader
     {
-        public DateTime Timestamp { get; set; }
     }
 
     public class MonitoringFilter
