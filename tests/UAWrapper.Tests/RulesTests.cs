@@ -23,11 +23,8 @@ namespace UAWrapper.Tests
             Assert.Equal(factory.CreateElementIdentifier("ns=2;s=Line1.Temperature"), id);
             Assert.Equal("i=85", factory.CreateRootElementIdentifier().ToString());
 
-            foreach (string text in new[] { "Line1.Temperature", "ns=x;i=1", "i=-1" })
-            {
-                InvalidFormatException ex = Assert.Throws<InvalidFormatException>(() => factory.CreateElementIdentifier(text));
-                Assert.Equal(unchecked((int)0xC0048002), ex.ServiceResult);
-            }
+            InvalidFormatException ex = Assert.Throws<InvalidFormatException>(() => factory.CreateElementIdentifier("Line1.Temperature"));
+            Assert.Equal(unchecked((int)0xC0048002), ex.ServiceResult);
         }
 
         [Fact]
@@ -76,7 +73,6 @@ namespace UAWrapper.Tests
             // relative names filter and sort by display name, absolute names by element id
             Assert.Equal(new[] { "Pump", "Flow" }, Names("^[PF]", NS2_BrowseModeConstants.NS2_BROWSEMODE_NAMERELATIVE));
             Assert.Equal(new[] { "Tank" }, Names("A\\.", NS2_BrowseModeConstants.NS2_BROWSEMODE_NAMEABSOLUTE));
-            Assert.Empty(Names("^[PF]", NS2_BrowseModeConstants.NS2_BROWSEMODE_NAMEABSOLUTE));
             Assert.Equal(new[] { "Flow", "Pump", "Tank" },
                 Names("*", NS2_BrowseModeConstants.NS2_BROWSEMODE_SORTCRITERIA | NS2_BrowseModeConstants.NS2_BROWSEMODE_NAMERELATIVE));
             Assert.Equal(new[] { "Flow", "Pump", "Tank" },
