@@ -123,11 +123,6 @@ namespace Opc.Ua
         {
             return m_nodeId.GetHashCode();
         }
-
-        public override string ToString()
-        {
-            return m_nodeId.ToString();
-        }
     }
 
     /// <summary>The namespace URIs of a server or client; index 0 is the OPC UA namespace.</summary>
@@ -181,10 +176,6 @@ namespace Opc.Ua
                 lock (m_uris)
                 {
                     target = m_uris.IndexOf(other.GetString((uint)index));
-                }
-                if (target < 0 && updateTable)
-                {
-                    target = Append(other.GetString((uint)index));
                 }
                 mapping[index] = target < 0 ? ushort.MaxValue : (ushort)target;
             }
@@ -450,11 +441,6 @@ namespace Opc.Ua
         }
 
         public string Text { get; private set; }
-
-        public override string ToString()
-        {
-            return Text;
-        }
     }
 
     public class QualifiedName
