@@ -34,7 +34,7 @@ namespace RuntimeClient
                 Trace.AutoFlush = true;
             }
             SimulationServer server = SimulationServer.Load(args[0]);
-            s_runtimeServer = new UAWrapper.RuntimeServer.RuntimeServer();
+            CreateRuntimeServer();
             string line;
             while ((line = Console.ReadLine()) != null)
             {
@@ -42,10 +42,23 @@ namespace RuntimeClient
                 if (words.Length > 0 && !words[0].StartsWith("#"))
                 {
                     Print("> " + line);
-                    Execute(server, words[0], words.Skip(1).ToArray());
+                    try
+                    {
+                        Execute(server, words[0], words.Skip(1).ToArray());
+                    }
+                    catch (Exception exception)
+                    {
+                        Print("error: " + exception.Message);
+                    }
                 }
             }
             return 0;
+        }
+
+        // In a method of its own, so that Main holds no hidden reference to it (a Debug build keeps those to the method's end).
+        private static void CreateRuntimeServer()
+        {
+            s_runtimeServer = new UAWrapper.RuntimeServer.RuntimeServer();
         }
 
         private static void Execute(SimulationServer server, string command, string[] args)
@@ -128,10 +141,13 @@ namespace RuntimeClient
                     Thread.Sleep(int.Parse(args[0]));
                     break;
                 case "close":
+                    // The locals too: a Debug build keeps them reachable to the method's end.
                     s_runtimeServer = null;
+                    info = null;
+                    var = null;
                     GC.Collect();
                     GC.WaitForPendingFinalizers();
-                    Print("closed");
+                    Print("closed, sessions open at the server: " + server.Sessions.Count);
                     break;
                 default:
                     Print("unknown command: " + command);
@@ -185,12 +201,25 @@ namespace RuntimeClient
             Print(hr, "reqId", reqId, "clientHandles", clientHandles, "rates", revised, "errors", errors);
         }
 
-        // As a runtime client does: the text converted to the item's canonical type, from LookupVariables' VARIANT type.
+        // As a runtime client does: the text converted to the item's canonical type, from LookupVariables' VARIANT type;
+        // a text that does not convert is passed on as it is.
         private static object ToCanonicalType(IVar2 var, string name, string text)
         {
             object handles = null, names = new[] { name }, types, rights, errors;
             var.LookupVariables(ref handles, ref names, out types, out rights, out errors);
-            switch ((VarEnum)((short[])types)[0])
+            try
+            {
+                return ConvertText((VarEnum)((short[])types)[0], text);
+            }
+            catch (Exception exception) when (exception is FormatException || exception is OverflowException)
+            {
+                return text;
+            }
+        }
+
+        private static object ConvertText(VarEnum type, string text)
+        {
+            switch (type)
             {
                 case VarEnum.VT_BOOL: return bool.Parse(text);
                 case VarEnum.VT_I1: return sbyte.Parse(text, CultureInfo.InvariantCulture);
