@@ -117,6 +117,9 @@ namespace UAWrapper.UAClient
                         }
                         catch (Exception)
                         {
+                            values.Add(null);
+                            qualities.Add(0);
+                            timestamps.Add(dataValue.SourceTimestamp);
                             serviceResults.AddResult(E_FAIL);
                         }
                     } //foreach
@@ -328,7 +331,6 @@ namespace UAWrapper.UAClient
                         {
                             // the UA subscription parameters have to be changed.
                             RuntimeServerSubscription runtimeServerSubscription = new RuntimeServerSubscription(subscriptionId);
-                            m_runtimeServerSubscriptions.Add(subscriptionId, runtimeServerSubscription);
                             RuntimeServerSubscriptionItemId itemId = runtimeServerSubscription.AddItem(runtimeServerNotifications[index], servedUpdateRate);
 
                             Subscription uaSubscription = null;
@@ -350,6 +352,7 @@ namespace UAWrapper.UAClient
                                 runtimeServerSubscription.OnProcessValueChanged);
 
                             uaSubscription.AddItem(monitoredItem);
+                            m_runtimeServerSubscriptions.Add(subscriptionId, runtimeServerSubscription);
 
                             runtimeServerSubscription.CurrentUaSubscriptionUpdateRate = servedUpdateRate;
 
@@ -736,7 +739,7 @@ namespace UAWrapper.UAClient
             }
             catch (Exception)
             {
-                return new KeyValuePair<DataValueCollection, ServiceResults>(new DataValueCollection(), new ServiceResults());
+                throw;
             }
         }
 
@@ -781,7 +784,7 @@ namespace UAWrapper.UAClient
             }
             catch (Exception)
             {
-                return new ServiceResults();
+                throw;
             }
         }
 
@@ -960,7 +963,15 @@ namespace UAWrapper.UAClient
             newSubscription.PublishingInterval = updateRate;
             newSubscription.PublishingEnabled = true;
             m_session.AddSubscription(newSubscription);
-            newSubscription.Create();
+            try
+            {
+                newSubscription.Create();
+            }
+            catch (Opc.Ua.ServiceResultException)
+            {
+                m_session.RemoveSubscription(newSubscription);
+                throw;
+            }
             return newSubscription;
         }
         

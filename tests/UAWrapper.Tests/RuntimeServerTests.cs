@@ -18,6 +18,7 @@ namespace UAWrapper.Tests
     {
         private const string Temperature = "ns=2;s=Line1.Temperature";
         private const string Running = "ns=2;s=Line1.Running";
+        private const string Count = "ns=2;s=Line1.Count";
         private const int S_OK = 0;
         private const int E_FAIL = unchecked((int)0x80004005);
 
@@ -123,6 +124,11 @@ namespace UAWrapper.Tests
             Assert.Equal(new object[] { 21.5 }, (object[])result[0]);
             Assert.Equal(new short[] { 192 }, (short[])result[2]);
             Assert.True(((DateTime[])result[3])[0] > DateTime.UtcNow.AddMinutes(-5));
+
+            IVar2 var = Connect();
+            m_server.Online = false;
+            object values, errors, qualities, infos, timestamps;
+            Assert.True(var.ReadVar(new[] { Temperature }, Missing.Value, 0, out values, out errors, out qualities, out infos, out timestamps) < 0);
         }
 
         [Fact]
@@ -134,6 +140,10 @@ namespace UAWrapper.Tests
             Assert.Equal(new object[] { 42.5 }, (object[])Read(var, Temperature)[0]);
             Assert.Equal(new[] { unchecked((int)0xC0048001) }, Write(var, Temperature, "warm"));
             Assert.True(Write(var, Running, false)[0] < 0);
+
+            m_server.Online = false;
+            object errors;
+            Assert.True(var.WriteVar(new[] { Temperature }, Missing.Value, new object[] { 43.5 }, out errors) < 0);
         }
 
         [Fact]
@@ -146,6 +156,16 @@ namespace UAWrapper.Tests
             Assert.NotNull(callback.Next(1, (value, quality) => 21.5.Equals(value) && quality == 192));
             Write(var, Temperature, 30.0);
             Assert.NotNull(callback.Next(1, (value, quality) => 30.0.Equals(value)));
+
+            // a subscription the server could not create is not kept for the next request of the same item
+            m_server.Online = false;
+            object revised, errors;
+            int reqId = 0;
+            var.ReadVarCyclic(new[] { Count }, Missing.Value, new[] { 2 }, callback, null, new float[1], new[] { 1000 }, out revised, ref reqId, out errors, null);
+            Assert.True(((int[])errors)[0] < 0);
+            m_server.Online = true;
+            Subscribe(var, callback, 0, 1000, new[] { Count }, new[] { 3 });
+            Assert.NotNull(callback.Next(3, (value, quality) => quality == 192));
         }
 
         [Fact]
@@ -158,6 +178,8 @@ namespace UAWrapper.Tests
 
             m_server.Online = false;
             Assert.NotNull(callback.Next(7, (value, quality) => quality == 28));
+            object values, errors, qualities, infos, timestamps;
+            Assert.Equal(unchecked((int)0xC0048006), var.ReadVar(new[] { Temperature }, Missing.Value, 0, out values, out errors, out qualities, out infos, out timestamps));
 
             m_server.Online = true;
             DateTime end = DateTime.UtcNow.AddSeconds(10);

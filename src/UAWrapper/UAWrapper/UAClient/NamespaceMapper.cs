@@ -59,6 +59,10 @@ namespace UAWrapper.UAClient
                     throw new ServiceException(unchecked((int)0xC0048006), "Could not map server to runtime client node ids. The connection is broken.");        
                 }
             }
+            catch (ServiceException)
+            {
+                throw;
+            }
             catch (Exception exception)
             {
                 throw new ServiceException(HResult.E_FAIL, "An unexpected error occurred: " + exception.Message);
@@ -104,6 +108,10 @@ namespace UAWrapper.UAClient
                     throw new ServiceException(unchecked((int)0xC0048006), "Could not map runtime client to server node ids. The connection is broken.");
                 }
             }
+            catch (ServiceException)
+            {
+                throw;
+            }
             catch (Exception exception)
             {
                 throw new ServiceException(HResult.E_FAIL, "An unexpected error occurred: " + exception.Message);
@@ -120,7 +128,7 @@ namespace UAWrapper.UAClient
         {   
             try
             {
-                m_sessionLock.AcquireReaderLock(500);
+                m_sessionLock.AcquireWriterLock(500);
                 
                 m_serverTable = session.NamespaceUris; 
                 
@@ -132,7 +140,7 @@ namespace UAWrapper.UAClient
             }
             finally
             {
-                m_sessionLock.ReleaseReaderLock();
+                m_sessionLock.ReleaseWriterLock();
             }
         }
 
@@ -140,7 +148,7 @@ namespace UAWrapper.UAClient
         {
             try
             {
-                m_sessionLock.AcquireReaderLock(500);
+                m_sessionLock.AcquireWriterLock(500);
 
                 m_serverTable = null;
             }
@@ -150,7 +158,7 @@ namespace UAWrapper.UAClient
             }
             finally
             {
-                m_sessionLock.ReleaseReaderLock();
+                m_sessionLock.ReleaseWriterLock();
             }
         }
 

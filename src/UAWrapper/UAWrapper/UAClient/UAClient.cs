@@ -62,7 +62,7 @@ namespace UAWrapper.UAClient
                         isEndpointEqual = true;
                     }
 
-                    bool isUserIdentityEqual = x.m_userIdentity.Equals(y.m_userIdentity);
+                    bool isUserIdentityEqual = Object.Equals(x.m_userIdentity, y.m_userIdentity);
 
                     if (isEndpointEqual)
                     {
@@ -76,7 +76,7 @@ namespace UAWrapper.UAClient
                     EndpointDescription endpoint = obj.EndpointDescription;
                     int hash = endpoint.EndpointUrl.GetHashCode() + endpoint.SecurityMode.GetHashCode() 
                                + endpoint.SecurityPolicyUri.GetHashCode() + endpoint.Server.GetHashCode()
-                               + endpoint.ServerCertificate.GetHashCode() + obj.m_userIdentity.GetHashCode();
+                               + endpoint.ServerCertificate.GetHashCode() + (obj.m_userIdentity == null ? 0 : obj.m_userIdentity.GetHashCode());
                     return hash;
                 }
             }
