@@ -119,13 +119,13 @@ namespace UAWrapper.Tests
         [Fact]
         public void ReadGivesValueQualityAndTimestamp()
         {
-            object[] result = Read(Connect(), Temperature);
+            IVar2 var = Connect();
+            object[] result = Read(var, Temperature);
 
             Assert.Equal(new object[] { 21.5 }, (object[])result[0]);
             Assert.Equal(new short[] { 192 }, (short[])result[2]);
             Assert.True(((DateTime[])result[3])[0] > DateTime.UtcNow.AddMinutes(-5));
 
-            IVar2 var = Connect();
             m_server.Online = false;
             object values, errors, qualities, infos, timestamps;
             Assert.True(var.ReadVar(new[] { Temperature }, Missing.Value, 0, out values, out errors, out qualities, out infos, out timestamps) < 0);
