@@ -23,7 +23,7 @@ namespace UAWrapper.UAClient
         private const int E_FAIL = unchecked((int)0x80004005);
 
         // All known update rates. These are the update rates that may be supported by the underlying UA server.
-        static int[] m_allUpdateRates = new int[]{200,
+        static int[] s_allUpdateRates = new int[]{200,
                                                   500,
                                                   1000,
                                                   2000,
@@ -125,9 +125,7 @@ namespace UAWrapper.UAClient
                     } //foreach
                 }
 
-                ReadProcessValuesResult res = new ReadProcessValuesResult(values, qualities, timestamps, serviceResults);
-
-                return res;
+                return new ReadProcessValuesResult(values, qualities, timestamps, serviceResults);
             }
             catch (Exception e)
             {
@@ -168,9 +166,7 @@ namespace UAWrapper.UAClient
                 }
 
                 // perform the write operation.
-                ServiceResults res = WriteProcessValuesToServer(nodeIds, uaValues);
-
-                return res;
+                return WriteProcessValuesToServer(nodeIds, uaValues);
             }
             catch (Exception e)
             {
@@ -378,16 +374,16 @@ namespace UAWrapper.UAClient
                 } // for
 
                 // create the subscriptions and items to reflect the updated state.
-                foreach (Subscription session in sessionSubscriptionsOfInterest.Keys)
+                foreach (Subscription subscription in sessionSubscriptionsOfInterest.Keys)
                 {
                     // create the subscription
-                    session.ApplyChanges();
+                    subscription.ApplyChanges();
 
                     // remove the subscription, if nobody has subscribed to a monitored item
-                    if (session.MonitoredItemCount == 0)
+                    if (subscription.MonitoredItemCount == 0)
                     {
                         // the subscription can be removed, as there are no monitored items available
-                        m_session.RemoveSubscription(session);
+                        m_session.RemoveSubscription(subscription);
                     }
                 }
 
@@ -410,9 +406,7 @@ namespace UAWrapper.UAClient
                     }
                 }
 
-                SubscriptionResults res = new SubscriptionResults(ids, updateRatesRes, serviceResults);
-
-                return res;
+                return new SubscriptionResults(ids, updateRatesRes, serviceResults);
             }
             catch (Exception e)
             {
@@ -463,20 +457,20 @@ namespace UAWrapper.UAClient
                         {
                             // the monitored item and the runtime subscription have to be removed.
 
-                            Subscription UaSubscription = GetUaSubscription(runtimeServerSubscription.CurrentUaSubscriptionUpdateRate);
-                            MonitoredItem monitoredItem = UaSubscription.FindItemByClientHandle(runtimeServerSubscription.ClientHandle);
+                            Subscription uaSubscription = GetUaSubscription(runtimeServerSubscription.CurrentUaSubscriptionUpdateRate);
+                            MonitoredItem monitoredItem = uaSubscription.FindItemByClientHandle(runtimeServerSubscription.ClientHandle);
 
                             if (monitoredItem != null)
                             {
                                 // remove the monitored item from the subscription.
-                                UaSubscription.RemoveItem(monitoredItem);
+                                uaSubscription.RemoveItem(monitoredItem);
 
                                 // perform the changes after all items to remove
                                 // have been identified, otherwise the index of the remaining subscription items
                                 // changes.
-                                if (!sessionSubscriptionsOfInterest.ContainsKey(UaSubscription))
+                                if (!sessionSubscriptionsOfInterest.ContainsKey(uaSubscription))
                                 {
-                                    sessionSubscriptionsOfInterest.Add(UaSubscription, UaSubscription);
+                                    sessionSubscriptionsOfInterest.Add(uaSubscription, uaSubscription);
                                 }
                             }
                             else
@@ -531,16 +525,16 @@ namespace UAWrapper.UAClient
                 } // foreach
 
                 // create the subscriptions and items to reflect the updated state.
-                foreach (Subscription session in sessionSubscriptionsOfInterest.Keys)
+                foreach (Subscription subscription in sessionSubscriptionsOfInterest.Keys)
                 {
                     // create the subscription
-                    session.ApplyChanges();
+                    subscription.ApplyChanges();
 
                     // remove the subscription, if nobody has subscribed to a monitored item
-                    if (session.MonitoredItemCount == 0)
+                    if (subscription.MonitoredItemCount == 0)
                     {
                         // the subscription can be removed, as there are no monitored items available
-                        m_session.RemoveSubscription(session);
+                        m_session.RemoveSubscription(subscription);
                     }
                 }
 
@@ -696,96 +690,79 @@ namespace UAWrapper.UAClient
 
         private static NodeIdentifier FromIUniqueElementIdentifier(IUniqueElementIdentifier elementId)
         {
-            NodeIdentifier ret = (NodeIdentifier)elementId;
-            return ret;
+            return (NodeIdentifier)elementId;
         }
 
         private KeyValuePair<DataValueCollection, ServiceResults> ReadProcessValuesFromServer(List<NodeIdentifier> nodeIds)
         {
-            try
+            Opc.Ua.ReadValueIdCollection attributesToRead = new Opc.Ua.ReadValueIdCollection();
+            foreach (NodeIdentifier nodeId in nodeIds)
             {
-                Opc.Ua.ReadValueIdCollection attributesToRead = new Opc.Ua.ReadValueIdCollection();
-                foreach (NodeIdentifier nodeId in nodeIds)
-                {
-                    Opc.Ua.ReadValueId nodeToRead = new Opc.Ua.ReadValueId();
-                    nodeToRead.NodeId = (Opc.Ua.NodeId)nodeId;
-                    nodeToRead.AttributeId = Attributes.Value;
-                    attributesToRead.Add(nodeToRead);
-                }
-
-                DataValueCollection results = null;
-                DiagnosticInfoCollection diag = null;
-                ResponseHeader rh = m_session.Read(
-                    null,
-                    0.0,
-                    TimestampsToReturn.Source,
-                    attributesToRead,
-                    out results,
-                    out diag);
-
-                ClientBase.ValidateResponse(results, attributesToRead);
-                ClientBase.ValidateDiagnosticInfos(diag, attributesToRead);
-
-                ServiceResults sr = new ServiceResults();
-                for (int i = 0; i < results.Count; i++)
-                {
-                    Opc.Ua.ServiceResult e = ClientBase.GetResult(results[i].StatusCode, i, diag, rh);
-                    sr.AddResult(ServiceResultConverter.UAStatusToServiceResult(e.StatusCode.Code));
-                }
-
-                KeyValuePair<DataValueCollection, ServiceResults> result = new KeyValuePair<DataValueCollection, ServiceResults>(results, sr);
-
-                return result;
+                Opc.Ua.ReadValueId nodeToRead = new Opc.Ua.ReadValueId();
+                nodeToRead.NodeId = nodeId;
+                nodeToRead.AttributeId = Attributes.Value;
+                attributesToRead.Add(nodeToRead);
             }
-            catch (Exception)
+
+            DataValueCollection results = null;
+            DiagnosticInfoCollection diag = null;
+            ResponseHeader rh = m_session.Read(
+                null,
+                0.0,
+                TimestampsToReturn.Source,
+                attributesToRead,
+                out results,
+                out diag);
+
+            ClientBase.ValidateResponse(results, attributesToRead);
+            ClientBase.ValidateDiagnosticInfos(diag, attributesToRead);
+
+            ServiceResults sr = new ServiceResults();
+            for (int i = 0; i < results.Count; i++)
             {
-                throw;
+                Opc.Ua.ServiceResult serviceResult = ClientBase.GetResult(results[i].StatusCode, i, diag, rh);
+                sr.AddResult(ServiceResultConverter.UAStatusToServiceResult(serviceResult.StatusCode.Code));
             }
+
+            return new KeyValuePair<DataValueCollection, ServiceResults>(results, sr);
         }
 
         private ServiceResults WriteProcessValuesToServer(List<NodeIdentifier> nodeIds, List<object> values)
         {
-            try
+            // build list of values to write.
+            WriteValueCollection nodesToWrite = new WriteValueCollection();
+
+            for (int ii = 0; ii < nodeIds.Count; ii++)
             {
-                // build list of values to write.
-                WriteValueCollection nodesToWrite = new WriteValueCollection();
-
-                for (int ii = 0; ii < nodeIds.Count; ii++)
-                {
-                    WriteValue nodeToWrite = new WriteValue();
-                    nodeToWrite.NodeId = (Opc.Ua.NodeId)nodeIds[ii];
-                    nodeToWrite.AttributeId = Attributes.Value;
-                    nodeToWrite.Value.Value = values[ii];
-                    nodeToWrite.Value.StatusCode = StatusCodes.Good;
-                    nodeToWrite.Value.SourceTimestamp = DateTime.MinValue;
-                    nodeToWrite.Value.ServerTimestamp = DateTime.MinValue;
-                    nodesToWrite.Add(nodeToWrite);
-                }
-
-                // write the attributes.
-                StatusCodeCollection results = null;
-                DiagnosticInfoCollection diag = null;
-                m_session.Write(
-                    null,
-                    nodesToWrite,
-                    out results,
-                    out diag);
-
-                ClientBase.ValidateResponse(results, nodesToWrite);
-                ClientBase.ValidateDiagnosticInfos(diag, nodesToWrite);
-
-                ServiceResults serviceResults = new ServiceResults();
-                foreach (StatusCode result in results)
-                {
-                    serviceResults.AddResult(ServiceResultConverter.UAStatusToServiceResult(result.Code));
-                }
-
-                return serviceResults;
+                WriteValue nodeToWrite = new WriteValue();
+                nodeToWrite.NodeId = nodeIds[ii];
+                nodeToWrite.AttributeId = Attributes.Value;
+                nodeToWrite.Value.Value = values[ii];
+                nodeToWrite.Value.StatusCode = StatusCodes.Good;
+                nodeToWrite.Value.SourceTimestamp = DateTime.MinValue;
+                nodeToWrite.Value.ServerTimestamp = DateTime.MinValue;
+                nodesToWrite.Add(nodeToWrite);
             }
-            catch (Exception)
+
+            // write the attributes.
+            StatusCodeCollection results = null;
+            DiagnosticInfoCollection diag = null;
+            m_session.Write(
+                null,
+                nodesToWrite,
+                out results,
+                out diag);
+
+            ClientBase.ValidateResponse(results, nodesToWrite);
+            ClientBase.ValidateDiagnosticInfos(diag, nodesToWrite);
+
+            ServiceResults serviceResults = new ServiceResults();
+            foreach (StatusCode result in results)
             {
-                throw;
+                serviceResults.AddResult(ServiceResultConverter.UAStatusToServiceResult(result.Code));
             }
+
+            return serviceResults;
         }
 
         /**
@@ -797,7 +774,7 @@ namespace UAWrapper.UAClient
             int minimumUpdateRate = GetMinimumUpdateRate();
 
             // perform a test to all useful update rates to determine, whether they are supported or not.
-            foreach (int possibleSupportedUpdateRate in m_allUpdateRates)
+            foreach (int possibleSupportedUpdateRate in s_allUpdateRates)
             {
                 if (possibleSupportedUpdateRate >= minimumUpdateRate)
                 {
@@ -1021,8 +998,8 @@ namespace UAWrapper.UAClient
         {
             // create the monitored item
             Opc.Ua.Client.MonitoredItem monitoredItem = new Opc.Ua.Client.MonitoredItem(subscription.DefaultItem);
-            monitoredItem.StartNodeId = (Opc.Ua.NodeId)nodeId;
-            monitoredItem.AttributeId = (uint)Attributes.Value;
+            monitoredItem.StartNodeId = nodeId;
+            monitoredItem.AttributeId = Attributes.Value;
             monitoredItem.Handle = runtimeServerSubscription;
 
             // set deadband filter, if the deadband setting is not 0, i.e. none.
@@ -1045,12 +1022,12 @@ namespace UAWrapper.UAClient
             return monitoredItem;
         }
 
-        private MonitoringFilter CreateDeadbandFilter(float p)
+        private MonitoringFilter CreateDeadbandFilter(float deadband)
         {
             DataChangeFilter filter = new DataChangeFilter();
             // the deadband is given as a percentage.
             filter.DeadbandType = (uint)DeadbandType.Percent;
-            filter.DeadbandValue = (double)p;
+            filter.DeadbandValue = deadband;
 
             // monitor changes of values and qualities.
             filter.Trigger = DataChangeTrigger.StatusValue;

@@ -22,14 +22,14 @@ namespace UAWrapper.UAClient
         {
             try
             {
-                List<IUniqueElementIdentifier> iuaElementIdentifiers = new List<IUniqueElementIdentifier>();
+                List<IUniqueElementIdentifier> serverElementIdentifiers = new List<IUniqueElementIdentifier>();
                 foreach (NodeIdentifier nodeId in elementIdentifiers)
                 {
-                    NodeIdentifier iuaNodeId = this.m_mapper.MapToServerId(nodeId);
-                    iuaElementIdentifiers.Add(iuaNodeId);
+                    NodeIdentifier serverNodeId = this.m_mapper.MapToServerId(nodeId);
+                    serverElementIdentifiers.Add(serverNodeId);
                 }
 
-                return this.m_target.ReadProcessValues(iuaElementIdentifiers);
+                return this.m_target.ReadProcessValues(serverElementIdentifiers);
             }
             catch (InvalidCastException ex)
             {
@@ -41,14 +41,14 @@ namespace UAWrapper.UAClient
         {
             try
             {
-                List<IUniqueElementIdentifier> iuaElementIdentifiers = new List<IUniqueElementIdentifier>();
+                List<IUniqueElementIdentifier> serverElementIdentifiers = new List<IUniqueElementIdentifier>();
                 foreach (NodeIdentifier nodeId in elementIdentifiers)
                 {
-                    NodeIdentifier iuaNodeId = this.m_mapper.MapToServerId(nodeId);
-                    iuaElementIdentifiers.Add(iuaNodeId);
+                    NodeIdentifier serverNodeId = this.m_mapper.MapToServerId(nodeId);
+                    serverElementIdentifiers.Add(serverNodeId);
                 }
 
-                return this.m_target.WriteProcessValues(iuaElementIdentifiers, values);
+                return this.m_target.WriteProcessValues(serverElementIdentifiers, values);
             }
             catch (InvalidCastException ex)
             {
@@ -65,14 +65,14 @@ namespace UAWrapper.UAClient
         {
             try
             {
-                List<IUniqueElementIdentifier> iuaElementIdentifiers = new List<IUniqueElementIdentifier>();
+                List<IUniqueElementIdentifier> serverElementIdentifiers = new List<IUniqueElementIdentifier>();
                 foreach (NodeIdentifier nodeId in elementIdentifiers)
                 {
-                    NodeIdentifier iuaNodeId = this.m_mapper.MapToServerId(nodeId);
-                    iuaElementIdentifiers.Add(iuaNodeId);
+                    NodeIdentifier serverNodeId = this.m_mapper.MapToServerId(nodeId);
+                    serverElementIdentifiers.Add(serverNodeId);
                 }
 
-                return this.m_target.SubscribeToProcessValueChanges(iuaElementIdentifiers, updateRates, deadbands, runtimeServerNotifications);
+                return this.m_target.SubscribeToProcessValueChanges(serverElementIdentifiers, updateRates, deadbands, runtimeServerNotifications);
             }
             catch (InvalidCastException ex)
             {
