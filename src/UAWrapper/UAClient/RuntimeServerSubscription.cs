@@ -26,70 +26,56 @@ namespace UAWrapper.UAClient
         // Adds a runtime server subscription to this server subscription.
         internal RuntimeServerSubscriptionItemId AddItem(IDataAccessNotification notification, int updateRate)
         {
-            try
+            RuntimeServerSubscriptionItemId subscriptionItemId = new RuntimeServerSubscriptionItemId(m_id, notification, updateRate);
+            lock (this.m_subscriptionItemsLock)
             {
-                RuntimeServerSubscriptionItemId subscriptionItemId = new RuntimeServerSubscriptionItemId(m_id, notification, updateRate);
-                lock (this.m_subscriptionItemsLock)
+                // Is the same client subscribed twice?
+                if (m_items.ContainsKey(subscriptionItemId))
                 {
-                    // Is the same client subscribed twice?
-                    if (m_items.ContainsKey(subscriptionItemId))
-                    {
-                        return subscriptionItemId;
-                    }
-                    // Update the highest update rate required by the runtime server subscriptions
-                    if (updateRate < m_requiredUaSubscriptionUpdateRate || m_requiredUaSubscriptionUpdateRate == INVALID_UPDATERATE)
-                    {
-                        m_requiredUaSubscriptionUpdateRate = updateRate;
-                    }
-                    // Add the runtime server subscription to the collection
-                    m_items.Add(subscriptionItemId, subscriptionItemId);
+                    return subscriptionItemId;
                 }
-                return subscriptionItemId;
+                // Update the highest update rate required by the runtime server subscriptions
+                if (updateRate < m_requiredUaSubscriptionUpdateRate || m_requiredUaSubscriptionUpdateRate == INVALID_UPDATERATE)
+                {
+                    m_requiredUaSubscriptionUpdateRate = updateRate;
+                }
+                // Add the runtime server subscription to the collection
+                m_items.Add(subscriptionItemId, subscriptionItemId);
             }
-            catch (Exception)
-            {
-                throw;
-            }
+            return subscriptionItemId;
         }
 
         // Removes a runtime server subscription from this server subscription.
         internal void RemoveItem(RuntimeServerSubscriptionItemId itemId)
         {
-            try
+            lock (this.m_subscriptionItemsLock)
             {
-                lock (this.m_subscriptionItemsLock)
+                if (!m_items.ContainsKey(itemId)) 
                 {
-                    if (!m_items.ContainsKey(itemId)) 
+                    throw new InvalidOperationException(string.Format("Cannot remove the item \"{0}\" from the subscription.", itemId.ToString()));
+                }
+                m_items.Remove(itemId);
+                // Did we remove the runtime server subscription that required the current update rate?
+                if (itemId.UpdateRate == this.m_requiredUaSubscriptionUpdateRate)
+                {
+                    // Find the runtime server subscription that has the highest update rate now
+                    if (this.ItemCount > 0)
                     {
-                        throw new InvalidOperationException(string.Format("Cannot remove the item \"{0}\" from the subscription.", itemId.ToString()));
-                    }
-                    m_items.Remove(itemId);
-                    // Did we remove the runtime server subscription that required the current update rate?
-                    if (itemId.UpdateRate == this.m_requiredUaSubscriptionUpdateRate)
-                    {
-                        // Find the runtime server subscription that has the highest update rate now
-                        if (this.ItemCount > 0)
+                        this.m_requiredUaSubscriptionUpdateRate = int.MaxValue;
+                        foreach (RuntimeServerSubscriptionItemId runtimeSubscription in m_items.Keys)
                         {
-                            this.m_requiredUaSubscriptionUpdateRate = int.MaxValue;
-                            foreach (RuntimeServerSubscriptionItemId runtimeSubscription in m_items.Keys)
+                            int runtimeUpdateRate = runtimeSubscription.UpdateRate;
+                            if (runtimeUpdateRate < this.m_requiredUaSubscriptionUpdateRate)
                             {
-                                int runtimeUpdateRate = runtimeSubscription.UpdateRate;
-                                if (runtimeUpdateRate < this.m_requiredUaSubscriptionUpdateRate)
-                                {
-                                    this.m_requiredUaSubscriptionUpdateRate = runtimeUpdateRate;
-                                }
+                                this.m_requiredUaSubscriptionUpdateRate = runtimeUpdateRate;
                             }
                         }
-                        else
-                        {
-                            this.m_requiredUaSubscriptionUpdateRate = INVALID_UPDATERATE;
-                        }
+                    }
+                    else
+                    {
+                        this.m_requiredUaSubscriptionUpdateRate = INVALID_UPDATERATE;
                     }
                 }
-            }
-            catch (Exception)
-            {
-                throw;
             }
         }
 
@@ -219,21 +205,14 @@ namespace UAWrapper.UAClient
         // Notifies the runtime server about a change in the process value for this subscription.
         private void NotifyRuntimeServer()
         {
-            try
+            lock (this.m_subscriptionItemsLock)
             {
-                lock (this.m_subscriptionItemsLock)
+                // For each runtime subscription (for the same node id - active link)
+                // which requests changes, we provide one notification to the runtime server.
+                foreach (RuntimeServerSubscriptionItemId subscriptionItemId in m_items.Keys)
                 {
-                    // For each runtime subscription (for the same node id - active link)
-                    // which requests changes, we provide one notification to the runtime server.
-                    foreach (RuntimeServerSubscriptionItemId subscriptionItemId in m_items.Keys)
-                    {
-                        subscriptionItemId.Notification.OnProcessValueChanged();
-                    }
+                    subscriptionItemId.Notification.OnProcessValueChanged();
                 }
-            }
-            catch (Exception)
-            {
-                throw;
             }
         }
         #endregion
@@ -245,7 +224,7 @@ namespace UAWrapper.UAClient
 
         private RuntimeServerSubscriptionId m_id;  // Id that identifies a server subscription
         private object m_value; // Value to pass to the runtime server
-        private uint m_clientHandle; // The U2PS interface client handle
+        private uint m_clientHandle; // The client handle of the UA monitored item
         private int m_currentUaSubscriptionUpdateRate = INVALID_UPDATERATE;
         private int m_requiredUaSubscriptionUpdateRate = INVALID_UPDATERATE; // Highest update rate of the runtime server subscriptions
         private int m_monitoredItemUpdateRate = INVALID_UPDATERATE;
