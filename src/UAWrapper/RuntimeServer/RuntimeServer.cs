@@ -612,7 +612,7 @@ namespace UAWrapper.RuntimeServer
                     try
                     {
                         IUniqueElementIdentifier elementId = ElementNameToIdentifier(names[i], (int)NS2_FullNameConstants.NS2_AUTOMATION_NAME);
-                        AttributeValuesResult result = m_addressSpaceBrowsingService.QueryAttributeValues(elementId, new List<int>(new int[] { 1, 5 }));
+                        AttributeValuesResult result = m_addressSpaceBrowsingService.QueryAttributeValues(elementId, new List<int>(new int[] { AttributeDescription.CanonicalDataType.Id, AttributeDescription.AccessRights.Id }));
                         if (result.ServiceResults.ConclusiveResult != S_OK)
                         {
                             throw new ServiceException(E_FAIL, string.Format("Could not fetch attribute values for element id {0}.", elementId.ToString()));
@@ -632,7 +632,7 @@ namespace UAWrapper.RuntimeServer
                     catch (Exception ex)
                     {
                         varTypes[i] = 0;
-                        accessRights[i] = 4;
+                        accessRights[i] = (int)AccessRights.Unknown;
                         int hr = unchecked((int)0xC0048002);
                         serviceResults.AddResult(hr);
                         Tracer.TraceError("IVar2.LookupVariables Exception 0x{0:X} '{1}'", hr, ex.Message);

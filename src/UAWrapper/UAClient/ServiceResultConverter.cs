@@ -9,46 +9,46 @@ namespace UAWrapper.UAClient
         /// <returns>The HRESULT value</returns>   
         internal static int UAStatusToServiceResult(uint uaResult)
         {
-            int hr = (int)Result.E_FAIL;
+            int hr = Result.E_FAIL;
 
             if (Opc.Ua.StatusCode.IsGood(uaResult))
             {
-                hr = (int)Result.S_OK;
+                hr = Result.S_OK;
             }
             else
             {
                 switch (uaResult)
                 {
-                    case 0x80740000:
+                    case Opc.Ua.StatusCodes.BadTypeMismatch:
                         {
                             hr = unchecked((int)0xC0048001);
                             break;
                         }
-                    case 0x801F0000:
+                    case Opc.Ua.StatusCodes.BadUserAccessDenied:
                         {
                             hr = unchecked((int)0xC0048005);
                             break;
                         }
-                    case 0x80330000:
-                    case 0x80340000:
+                    case Opc.Ua.StatusCodes.BadNodeIdInvalid:
+                    case Opc.Ua.StatusCodes.BadNodeIdUnknown:
                     case 0x805D0000:
                         {
                             hr = unchecked((int)0xC0048002);
                             break;
                         }
-                    case 0x80050000:
+                    case Opc.Ua.StatusCodes.BadCommunicationError:
                         {
                             hr = unchecked((int)0xC0048006);
                             break;
                         }
-                    case 0x800A0000:
+                    case Opc.Ua.StatusCodes.BadTimeout:
                         {
                             hr = unchecked((int)0xC0048003);
                             break;
                         }
                     default:
                         {
-                            hr = (int)Result.E_FAIL;
+                            hr = Result.E_FAIL;
                             break;
                         }
                 }
