@@ -69,7 +69,7 @@ namespace UAWrapper.RuntimeServer
                     if (currentIndex == Index) {
                         element = ConvertElementToNSEntry(current);
                         Tracer.TraceInfo(string.Format("Current(): Iterated over {0} \"{1}\", leaf count: {2}.",
-                                ((NS2_BrowseModeConstants) element[2] == NS2_BrowseModeConstants.NS2_BROWSEMODE_LEAF ? "leaf" : "node"), (string) element[0], (int) element[1]));
+                                ((NS2_BrowseModeConstants) element[2] == NS2_BrowseModeConstants.NS2_BROWSEMODE_LEAF ? "leaf" : "node"), element[0], element[1]));
                         break;
                     }
                     currentIndex++;
@@ -106,7 +106,7 @@ namespace UAWrapper.RuntimeServer
 
                 object[] element = ConvertElementToNSEntry(m_elementsEnumerator.Current);
                 Tracer.TraceInfo(string.Format("Current(): Iterated over {0} \"{1}\", leaf count: {2}.",
-                        ((NS2_BrowseModeConstants) element[2]==NS2_BrowseModeConstants.NS2_BROWSEMODE_LEAF ? "leaf" : "node"), (string) element[0], (int) element[1]));
+                        ((NS2_BrowseModeConstants) element[2]==NS2_BrowseModeConstants.NS2_BROWSEMODE_LEAF ? "leaf" : "node"), element[0], element[1]));
                 return element;
             }
         }

@@ -53,12 +53,12 @@ namespace UAWrapper.RuntimeServer
         }
         internal IUniqueElementIdentifier GetCurrentPosition()
         {
-            IUniqueElementIdentifier positionClone;
+            IUniqueElementIdentifier position;
             lock (this) {
-                positionClone = m_currentBrowsePosition;
+                position = m_currentBrowsePosition;
             }
 
-            return positionClone;
+            return position;
         }
 
         internal IUniqueElementIdentifier GetElementIdentifier(string displayName)
@@ -97,12 +97,12 @@ namespace UAWrapper.RuntimeServer
 
         internal INSEntries2 GetEnumerator(string filter, NS2_BrowseModeConstants browseMode)
         {
-            INSEntries2 enumeratorClone;
+            INSEntries2 enumerator;
             lock (this) {
-                enumeratorClone = new ElementEnumerator(m_browsedElements, filter, browseMode, m_addressSpaceBrowsingService);
+                enumerator = new ElementEnumerator(m_browsedElements, filter, browseMode, m_addressSpaceBrowsingService);
             }
 
-            return enumeratorClone;
+            return enumerator;
         }
 
         #region Private methods

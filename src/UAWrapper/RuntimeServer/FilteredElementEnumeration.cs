@@ -61,7 +61,7 @@ namespace UAWrapper.RuntimeServer
             }
         }
 
-        #region Nested Type: FilteresElementEnumerator
+        #region Nested Type: FilteredElementEnumerator
 
         private class FilteredElementEnumerator : IEnumerator<Element>
         {
@@ -188,10 +188,10 @@ namespace UAWrapper.RuntimeServer
                     }
                     else {
                         if (m_collection.m_sortingOrder == NS2_BrowseModeConstants.NS2_NOT_SET) {
-                            m_collection.m_elements.Sort((Element e1, Element e2) => e1.DisplayName.ToString().CompareTo(e2.DisplayName.ToString()));
+                            m_collection.m_elements.Sort((Element e1, Element e2) => e1.DisplayName.CompareTo(e2.DisplayName));
                         }
                         else if (m_collection.m_sortingOrder == NS2_BrowseModeConstants.NS2_BROWSEMODE_SORTORDERDESC) {
-                            m_collection.m_elements.Sort((Element e1, Element e2) => e2.DisplayName.ToString().CompareTo(e1.DisplayName.ToString()));
+                            m_collection.m_elements.Sort((Element e1, Element e2) => e2.DisplayName.CompareTo(e1.DisplayName));
                         }
                     }
                 }

@@ -78,9 +78,7 @@ namespace UAWrapper.RuntimeServer
 		{
 			// remove all subscribed items on the server side
 			List<int> runtimeClientHandles = new List<int>(m_itemByClientHandle.Keys);
-			ServiceResults results = RemoveItems(runtimeClientHandles);
-
-			return results;
+			return RemoveItems(runtimeClientHandles);
 		}
 
 		private static IDataAccessNotification FromRuntimeSubscriptionItem(RuntimeClientSubscriptionItem item)
@@ -171,9 +169,7 @@ namespace UAWrapper.RuntimeServer
 				}
 			}
 
-			ServiceResults results = m_dataAccessService.UnsubscribeFromProcessValueChanges(clientSubscriptionItemIds);
-
-			return results;
+			return m_dataAccessService.UnsubscribeFromProcessValueChanges(clientSubscriptionItemIds);
 		}
 
 		private static Dictionary<int,List<RuntimeClientSubscriptionItem>> GetItemsByUpdateRate(List<RuntimeClientSubscriptionItem> subscriptionItems)

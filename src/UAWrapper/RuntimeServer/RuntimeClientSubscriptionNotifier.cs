@@ -186,15 +186,10 @@ namespace UAWrapper.RuntimeServer
 
 					ReadProcessValuesResult result = m_dataAccessService.ReadChangedProcessValues();
 
-					object[] values = new object[runtimeClientHandles.Length];
-					short[] qualities = new short[runtimeClientHandles.Length];
-					DateTime[] timestamps = new DateTime[runtimeClientHandles.Length];
-					int[] errors = new int[runtimeClientHandles.Length];
-
-					values = result.Values.ToArray();
-					qualities = result.Qualities.ToArray();
-					timestamps = result.Timestamps.ToArray();
-					errors = result.ServiceResults.Results.ToArray();
+					object[] values = result.Values.ToArray();
+					short[] qualities = result.Qualities.ToArray();
+					DateTime[] timestamps = result.Timestamps.ToArray();
+					int[] errors = result.ServiceResults.Results.ToArray();
 
 					m_runtimeClientNotification.OnDataChanged(values, timestamps, runtimeClientHandles, qualities, null, errors);
 				}

@@ -48,7 +48,7 @@ namespace UAWrapper.UAClient
                     }
 
                     NodeIdentifier nodeIdentifier = (NodeIdentifier)elementIdentifier;
-                    Opc.Ua.INode browsedNode = m_nodeCache.Find(Opc.Ua.NodeId.ToExpandedNodeId((Opc.Ua.NodeId)nodeIdentifier, m_serverTable));
+                    Opc.Ua.INode browsedNode = m_nodeCache.Find(Opc.Ua.NodeId.ToExpandedNodeId(nodeIdentifier, m_serverTable));
 
                     if (browsedNode != null)
                     {
@@ -89,7 +89,7 @@ namespace UAWrapper.UAClient
                     }
 
                     NodeIdentifier nodeIdentifier = (NodeIdentifier)elementIdentifier;
-                    Opc.Ua.ExpandedNodeId expandedNodeId = Opc.Ua.NodeId.ToExpandedNodeId((Opc.Ua.NodeId)nodeIdentifier, m_serverTable);
+                    Opc.Ua.ExpandedNodeId expandedNodeId = Opc.Ua.NodeId.ToExpandedNodeId(nodeIdentifier, m_serverTable);
                     Opc.Ua.INode browsedNode = m_nodeCache.Find(expandedNodeId);
                     if (browsedNode != null)
                     {
@@ -139,7 +139,7 @@ namespace UAWrapper.UAClient
                     }
 
                     NodeIdentifier nodeIdentifier = (NodeIdentifier)elementIdentifier;
-                    Opc.Ua.ExpandedNodeId expandedNodeId = Opc.Ua.NodeId.ToExpandedNodeId((Opc.Ua.NodeId)nodeIdentifier, m_serverTable);
+                    Opc.Ua.ExpandedNodeId expandedNodeId = Opc.Ua.NodeId.ToExpandedNodeId(nodeIdentifier, m_serverTable);
                     Opc.Ua.INode browsedNode = m_nodeCache.Find(expandedNodeId);
                     if (browsedNode != null)
                     {
@@ -218,8 +218,7 @@ namespace UAWrapper.UAClient
                     IList<Opc.Ua.INode> referencedNodes = m_nodeCache.FindReferences(nodeToBrowse.NodeId, referenceType, false, true);
                     browsedNodes.AddRange(referencedNodes);
                 }
-                List<Element> itemElements = CreateElementsFromNodes(browsedNodes);
-                return itemElements;
+                return CreateElementsFromNodes(browsedNodes);
             }
         }
 

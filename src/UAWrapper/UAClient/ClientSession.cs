@@ -72,11 +72,11 @@ namespace UAWrapper.UAClient
             
             if (requestedService.Equals(typeof(IAddressSpaceBrowsing)))
             {
-                clientService = (IClientService) m_addressSpaceBrowsingNamespaceProxy;
+                clientService = m_addressSpaceBrowsingNamespaceProxy;
             }
             else if (requestedService.Equals(typeof(IDataAccess)))
             {
-                clientService = (IClientService) m_dataAccessNamespaceProxy;
+                clientService = m_dataAccessNamespaceProxy;
             }
             else
             {

@@ -17,8 +17,7 @@ namespace UAWrapper.UAClient
         internal static object ConvertToRuntime(object value)
         {
             TypeInfo valueTypeInfo = TypeInfo.Construct(value);
-            object comValue = ConvertToRuntime(value, valueTypeInfo);
-            return comValue;
+            return ConvertToRuntime(value, valueTypeInfo);
         }
 
         /// <summary>
@@ -49,8 +48,7 @@ namespace UAWrapper.UAClient
         /// <returns>the converted value (as native .NET type/UA.NET type if OPC types are unavailable)</returns>
         internal static object ConvertToRuntime(object value, TypeInfo typeInfo)
         {
-            object convertedValue = ComUtils.GetVARIANT(value, typeInfo);
-            return convertedValue;
+            return ComUtils.GetVARIANT(value, typeInfo);
         }
 
         /// <summary>
@@ -83,8 +81,7 @@ namespace UAWrapper.UAClient
         /// <returns>the converted value (as native .NET type/UA.NET type if OPC types are unavailable)</returns>
         internal static object ConvertToUa(object value)
         {
-            object convertedValue = ComUtils.ProcessComValue(value);
-            return convertedValue;
+            return ComUtils.ProcessComValue(value);
         }
     }
 }

@@ -39,7 +39,7 @@ namespace UAWrapper.UAClient
                         if (mappedIndex != ushort.MaxValue)
                         {
                             NodeIdentifier runtimeClientNodeId = new NodeIdentifier(
-                                serverNodeId.Identifier, m_serverToRuntimeClient[serverNodeId.NamespaceIndex]);
+                                serverNodeId.Identifier, mappedIndex);
                             return runtimeClientNodeId;
                         }
                         else

@@ -11,8 +11,7 @@ namespace UAWrapper.UAClient
         {
             try
             {
-                IUniqueElementIdentifier nid = new NodeIdentifier(elementIdentifier);
-                return nid;
+                return new NodeIdentifier(elementIdentifier);
             }
             catch(ServiceResultException)
             {
@@ -24,8 +23,7 @@ namespace UAWrapper.UAClient
         {   
             try
             {
-                IUniqueElementIdentifier nid = new NodeIdentifier(ObjectIds.ObjectsFolder);
-                return nid;
+                return new NodeIdentifier(ObjectIds.ObjectsFolder);
             }
             catch(ServiceResultException)
             {

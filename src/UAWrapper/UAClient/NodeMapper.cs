@@ -253,7 +253,7 @@ namespace UAWrapper.UAClient
                             DataValue engineeringUnitsDataValue = engineeringUnitsNode != null ? ReadProcessValue(engineeringUnitsNode.NodeId, session) : null;
                             if (engineeringUnitsDataValue != null)
                             {
-                                EUInformation engineeringUnits = (EUInformation)engineeringUnitsDataValue.GetValue<EUInformation>(null);
+                                EUInformation engineeringUnits = engineeringUnitsDataValue.GetValue<EUInformation>(null);
                                 if (engineeringUnits != null)
                                 {
                                     object engineeringUnitsString = DataTypeConverter.ConvertToRuntime(engineeringUnits.DisplayName.Text, AttributeDescription.EUUnits.DataType);
@@ -277,7 +277,7 @@ namespace UAWrapper.UAClient
                             DataValue highEngineeringUnitsDataValue = highEngineeringUnitsNode != null ? ReadProcessValue(highEngineeringUnitsNode.NodeId, session) : null;
                             if (highEngineeringUnitsDataValue != null)
                             {
-                                Opc.Ua.Range highEngineeringUnitsRange = (Opc.Ua.Range)highEngineeringUnitsDataValue.GetValue<Opc.Ua.Range>(null);
+                                Opc.Ua.Range highEngineeringUnitsRange = highEngineeringUnitsDataValue.GetValue<Opc.Ua.Range>(null);
                                 if (highEngineeringUnitsRange != null)
                                 {
                                     object highEngineeringUnits = DataTypeConverter.ConvertToRuntime(highEngineeringUnitsRange.High, AttributeDescription.HighEU.DataType);
@@ -301,7 +301,7 @@ namespace UAWrapper.UAClient
                             DataValue lowEngineeringUnitsDataValue = lowEngineeringUnitsNode != null ? ReadProcessValue(lowEngineeringUnitsNode.NodeId, session) : null;
                             if (lowEngineeringUnitsDataValue != null)
                             {
-                                Opc.Ua.Range lowEngineeringUnitsRange = (Opc.Ua.Range)lowEngineeringUnitsDataValue.GetValue<Opc.Ua.Range>(null);
+                                Opc.Ua.Range lowEngineeringUnitsRange = lowEngineeringUnitsDataValue.GetValue<Opc.Ua.Range>(null);
                                 if (lowEngineeringUnitsRange != null)
                                 {
                                     object lowEngineeringUnits = DataTypeConverter.ConvertToRuntime(lowEngineeringUnitsRange.Low, AttributeDescription.LowEU.DataType);
@@ -389,13 +389,12 @@ namespace UAWrapper.UAClient
         /// <returns>the requested property</returns>
         private INode GetProperty(NodeId nodeId, string browseName, NodeCache nodeCache)
         {
-            INode property = nodeCache.Find(
+            return nodeCache.Find(
                 nodeId, 
                 ReferenceTypeIds.HasProperty, 
                 false, 
                 true, 
                 Opc.Ua.QualifiedName.ToQualifiedName(browseName));
-            return property;
         }
 
         /// <summary>
@@ -409,8 +408,7 @@ namespace UAWrapper.UAClient
             Session session)
         {
             NodeId nodeId = ExpandedNodeId.ToNodeId(expandedNodeId, session.NamespaceUris);
-            DataValue dataValue = ReadProcessValue(nodeId, session);
-            return dataValue;
+            return ReadProcessValue(nodeId, session);
         }
 
         /// <summary>
