@@ -26,24 +26,24 @@ namespace UAWrapper.Tests
 
         internal class Callback : IReadVarAsyncCallback2
         {
-            internal readonly BlockingCollection<Tuple<object[], int[], short[]>> Changes = new BlockingCollection<Tuple<object[], int[], short[]>>();
+            internal readonly BlockingCollection<Tuple<object[], int[], short[], DateTime[]>> Changes = new BlockingCollection<Tuple<object[], int[], short[], DateTime[]>>();
 
             public void OnDataChanged(object Values, object TimeStamps, object ClientHandles, object Qualities, object ServerInfos, object Errors)
             {
-                Changes.Add(Tuple.Create((object[])Values, (int[])ClientHandles, (short[])Qualities));
+                Changes.Add(Tuple.Create((object[])Values, (int[])ClientHandles, (short[])Qualities, (DateTime[])TimeStamps));
             }
 
             /// <summary>The next change of the client handle that satisfies the condition, within the time.</summary>
-            internal Tuple<object, short> Next(int clientHandle, Func<object, short, bool> condition, int milliseconds = 8000)
+            internal Tuple<object, short, DateTime> Next(int clientHandle, Func<object, short, bool> condition, int milliseconds = 8000)
             {
                 DateTime end = DateTime.UtcNow.AddMilliseconds(milliseconds);
-                Tuple<object[], int[], short[]> change;
+                Tuple<object[], int[], short[], DateTime[]> change;
                 while (Changes.TryTake(out change, Math.Max(0, (int)(end - DateTime.UtcNow).TotalMilliseconds)))
                 {
                     int index = Array.IndexOf(change.Item2, clientHandle);
                     if (index >= 0 && condition(change.Item1[index], change.Item3[index]))
                     {
-                        return Tuple.Create(change.Item1[index], change.Item3[index]);
+                        return Tuple.Create(change.Item1[index], change.Item3[index], change.Item4[index]);
                     }
                 }
                 return null;
@@ -79,12 +79,17 @@ namespace UAWrapper.Tests
 
         internal static string[] Browse(INSInfo2 info, NS2_BrowseModeConstants mode)
         {
-            System.Collections.Generic.List<string> entries = new System.Collections.Generic.List<string>();
-            foreach (object[] entry in info.GetNSEntries("*", mode, null, 0))
+            return Entries(info.GetNSEntries("*", mode, null, 0));
+        }
+
+        internal static string[] Entries(INSEntries2 entries)
+        {
+            System.Collections.Generic.List<string> texts = new System.Collections.Generic.List<string>();
+            foreach (object[] entry in entries)
             {
-                entries.Add((string)entry[0] + ":" + entry[2]);
+                texts.Add((string)entry[0] + ":" + entry[2]);
             }
-            return entries.ToArray();
+            return texts.ToArray();
         }
 
         internal static int Subscribe(IVar2 var, Callback callback, int reqId, int rate, string[] names, int[] clientHandles)
@@ -112,6 +117,14 @@ namespace UAWrapper.Tests
 
             Assert.Equal(new[] { "i=2253:1", "ns=2;s=Line1:1" }, Browse(info, NS2_BrowseModeConstants.NS2_NOT_SET));
             Assert.Equal(S_OK, info.ChangePosition("Line1", null, tagNS2_MoveDirection.NS2_DOWN));
+            Assert.Equal(new[] { "ns=2;s=Line1.Temperature:2", "ns=2;s=Line1.Running:2", "ns=2;s=Line1.Count:2", "ns=2;s=Line1.Product:2" },
+                Browse(info, NS2_BrowseModeConstants.NS2_BROWSEMODE_LEAF));
+
+            // sorted entries can be walked twice, and sorting them leaves the server's order to the next browse
+            INSEntries2 sorted = info.GetNSEntries("*", NS2_BrowseModeConstants.NS2_BROWSEMODE_LEAF
+                | NS2_BrowseModeConstants.NS2_BROWSEMODE_SORTCRITERIA | NS2_BrowseModeConstants.NS2_BROWSEMODE_SORTORDERDESC, null, 0);
+            Assert.Equal(new[] { "ns=2;s=Line1.Temperature:2", "ns=2;s=Line1.Running:2", "ns=2;s=Line1.Product:2", "ns=2;s=Line1.Count:2" }, Entries(sorted));
+            Assert.Equal(4, Entries(sorted).Length);
             Assert.Equal(new[] { "ns=2;s=Line1.Temperature:2", "ns=2;s=Line1.Running:2", "ns=2;s=Line1.Count:2", "ns=2;s=Line1.Product:2" },
                 Browse(info, NS2_BrowseModeConstants.NS2_BROWSEMODE_LEAF));
         }
@@ -176,8 +189,9 @@ namespace UAWrapper.Tests
             Subscribe(var, callback, 0, 500, new[] { Temperature }, new[] { 7 });
             Assert.NotNull(callback.Next(7, (value, quality) => quality == 192));
 
+            DateTime lost = DateTime.UtcNow;
             m_server.Online = false;
-            Assert.NotNull(callback.Next(7, (value, quality) => quality == 28));
+            Assert.InRange(callback.Next(7, (value, quality) => quality == 28).Item3, lost, DateTime.UtcNow);
             object values, errors, qualities, infos, timestamps;
             Assert.Equal(unchecked((int)0xC0048006), var.ReadVar(new[] { Temperature }, Missing.Value, 0, out values, out errors, out qualities, out infos, out timestamps));
 

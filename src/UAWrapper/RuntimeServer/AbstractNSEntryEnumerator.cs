@@ -55,6 +55,7 @@ namespace UAWrapper.RuntimeServer
 
         IEnumerator INSEntries2.GetEnumerator()
         {
+            ((IEnumerator) this).Reset();
             return this;
         }
 
@@ -89,6 +90,7 @@ namespace UAWrapper.RuntimeServer
 
         IEnumerator IEnumerable.GetEnumerator()
         {
+            ((IEnumerator) this).Reset();
             return this;
         }
 

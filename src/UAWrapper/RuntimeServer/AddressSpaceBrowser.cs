@@ -32,11 +32,11 @@ namespace UAWrapper.RuntimeServer
 
         internal void BrowseUp()
         {
-            if (m_currentBrowsePosition.Equals(m_rootElementIdentifier)) {
-                // Cannot browse up from root. Throw COM exception that indicates so.
-                throw new ServiceException(ResultIds.E_FAIL, "Cannot browse up from root");
-            }
             lock (this) {
+                if (m_currentBrowsePosition.Equals(m_rootElementIdentifier)) {
+                    // Cannot browse up from root. Throw COM exception that indicates so.
+                    throw new ServiceException(ResultIds.E_FAIL, "Cannot browse up from root");
+                }
                 try {
                     IUniqueElementIdentifier parentElementId = GetParentElement(m_currentBrowsePosition);
                     Browse(parentElementId);

@@ -18,7 +18,8 @@ namespace UAWrapper.RuntimeServer
 
         internal FilteredElementEnumeration(List<Element> elements, string filter, NS2_BrowseModeConstants browseMode)
         {
-            m_elements = elements;
+            // A copy, since sorting must not reorder the caller's list.
+            m_elements = new List<Element>(elements);
             m_filter = filter;
             Tracer.TraceInfo("Browse filter: " + filter);
             if ((browseMode & NS2_BrowseModeConstants.NS2_BROWSEMODE_NODE) == NS2_BrowseModeConstants.NS2_BROWSEMODE_NODE) {

@@ -170,7 +170,7 @@ namespace UAWrapper.UAClient
             this.m_processValueLock.AcquireWriterLock(Timeout.Infinite);
             this.m_value = null;
             this.m_quality = QUALITY_OUT_OF_SERVICE;
-            this.m_timestamp = DateTime.Today;
+            this.m_timestamp = DateTime.UtcNow;
             this.m_processValueLock.ReleaseWriterLock();
             NotifyRuntimeServer();
         }
