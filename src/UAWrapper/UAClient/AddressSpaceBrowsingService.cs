@@ -38,10 +38,9 @@ namespace UAWrapper.UAClient
         {
             lock (m_cacheLock)
             {
+                m_sessionLock.AcquireReaderLock(500);
                 try
                 {
-                    m_sessionLock.AcquireReaderLock(500);
-
                     if (m_nodeCache == null)
                     {
                         throw new ServiceException(Result.E_FAIL, "Elements could not be browsed since the node cache is unavailable.");
@@ -79,10 +78,9 @@ namespace UAWrapper.UAClient
         {
             lock (m_cacheLock)
             {
+                m_sessionLock.AcquireReaderLock(500);
                 try
                 {
-                    m_sessionLock.AcquireReaderLock(500);
-
                     if (m_nodeCache == null)
                     {
                         throw new ServiceException(Result.E_FAIL, "Attributes could not be queried since the node cache is unavailable.");
@@ -129,10 +127,9 @@ namespace UAWrapper.UAClient
         {
             lock (m_cacheLock)
             {
+                m_sessionLock.AcquireReaderLock(500);
                 try
                 {
-                    m_sessionLock.AcquireReaderLock(500);
-                    
                     if(m_nodeCache == null)
                     {
                         throw new ServiceException(Result.E_FAIL, "Attributes values could not be queried since the node cache is unavailable.");

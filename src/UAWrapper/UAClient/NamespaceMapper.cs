@@ -69,7 +69,10 @@ namespace UAWrapper.UAClient
             }
             finally
             {
-                m_sessionLock.ReleaseReaderLock();
+                if (m_sessionLock.IsReaderLockHeld)
+                {
+                    m_sessionLock.ReleaseReaderLock();
+                }
             }
         }
 
@@ -118,7 +121,10 @@ namespace UAWrapper.UAClient
             }
             finally
             {
-                m_sessionLock.ReleaseReaderLock();
+                if (m_sessionLock.IsReaderLockHeld)
+                {
+                    m_sessionLock.ReleaseReaderLock();
+                }
             }
         }
 
@@ -140,7 +146,10 @@ namespace UAWrapper.UAClient
             }
             finally
             {
-                m_sessionLock.ReleaseWriterLock();
+                if (m_sessionLock.IsWriterLockHeld)
+                {
+                    m_sessionLock.ReleaseWriterLock();
+                }
             }
         }
 
@@ -158,7 +167,10 @@ namespace UAWrapper.UAClient
             }
             finally
             {
-                m_sessionLock.ReleaseWriterLock();
+                if (m_sessionLock.IsWriterLockHeld)
+                {
+                    m_sessionLock.ReleaseWriterLock();
+                }
             }
         }
 
