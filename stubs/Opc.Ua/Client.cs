@@ -13,6 +13,7 @@ namespace Opc.Ua.Client
     public interface ITransportChannel
     {
         void Open();
+        void Close();
     }
 
     public class SessionChannel : ITransportChannel
@@ -40,6 +41,12 @@ namespace Opc.Ua.Client
                 throw new ServiceResultException(StatusCodes.BadSecurityChecksFailed, "A secured endpoint needs an application certificate.");
             }
             Server = server;
+        }
+
+        /// <summary>Disconnects from the server.</summary>
+        public void Close()
+        {
+            Server = null;
         }
     }
 

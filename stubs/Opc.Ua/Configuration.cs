@@ -83,7 +83,7 @@ namespace Opc.Ua
 
     public class CertificateIdentifierCollection : List<CertificateIdentifier> { }
 
-    public interface ICertificateStore
+    public interface ICertificateStore : IDisposable
     {
         void Open(string location);
         X509Certificate2Collection Enumerate();
@@ -126,6 +126,12 @@ namespace Opc.Ua
             string folder = Path.Combine(m_path, "private");
             return (Directory.Exists(folder) ? Directory.GetFiles(folder, "*.pfx") : new string[0])
                 .FirstOrDefault(file => Path.GetFileName(file).IndexOf(thumbprint, StringComparison.OrdinalIgnoreCase) >= 0);
+        }
+
+        /// <summary>Closes the store.</summary>
+        public void Dispose()
+        {
+            m_path = null;
         }
     }
 
@@ -265,7 +271,7 @@ namespace Opc.Ua
         internal string Password { get; private set; }
     }
 
-    public class DiscoveryClient
+    public class DiscoveryClient : IDisposable
     {
         private Uri m_discoveryUrl;
 
@@ -282,6 +288,12 @@ namespace Opc.Ua
             EndpointDescriptionCollection endpoints = new EndpointDescriptionCollection();
             endpoints.AddRange(SimulationServer.Connect(m_discoveryUrl.ToString()).Endpoints);
             return endpoints;
+        }
+
+        /// <summary>Closes the client.</summary>
+        public void Dispose()
+        {
+            m_discoveryUrl = null;
         }
     }
 }

@@ -353,7 +353,7 @@ namespace UAWrapper.UAClient
             try
             {
                 EndpointConfiguration endpointConfiguration = EndpointConfiguration.Create(m_applicationConfiguration);                
-                DiscoveryClient discoveryClient = DiscoveryClient.Create(new Uri(endpointUrl), endpointConfiguration);
+                using DiscoveryClient discoveryClient = DiscoveryClient.Create(new Uri(endpointUrl), endpointConfiguration);
 
                 EndpointDescriptionCollection serverEndpoints;
                 try
@@ -458,7 +458,7 @@ namespace UAWrapper.UAClient
             Tracer.TraceInfo("Requested certificate subject: {0}", name);
           
             X509Certificate2 listedCert = null;
-            var store = Opc.Ua.CertificateStoreIdentifier.CreateStore(storeType);
+            using var store = Opc.Ua.CertificateStoreIdentifier.CreateStore(storeType);
             store.Open(storePath);
             X509Certificate2Collection certCollection = store.Enumerate();
             foreach (X509Certificate2 entry in certCollection)

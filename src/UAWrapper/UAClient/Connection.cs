@@ -53,6 +53,7 @@ namespace UAWrapper.UAClient
                                   m_endpointDescription.EndpointUrl));
             }
 
+            ITransportChannel channel = null;
             try
             {
                 #region Create a session for accessing the address space of the server.
@@ -61,7 +62,7 @@ namespace UAWrapper.UAClient
                 ConfiguredEndpoint configuredEndpoint = 
                     new ConfiguredEndpoint(null, m_endpointDescription, endpointConfiguration);
 
-                ITransportChannel channel = SessionChannel.Create(
+                channel = SessionChannel.Create(
                     m_applicationConfiguration,
                     m_endpointDescription,
                     endpointConfiguration,
@@ -96,10 +97,12 @@ namespace UAWrapper.UAClient
             }
             catch (ServiceResultException exception)
             {
+                channel?.Close();
                 throw new ServiceException(ServiceResultConverter.UAStatusToServiceResult(exception.StatusCode), exception.Message);
             }
             catch (Exception exception)
             {
+                channel?.Close();
                 throw new ServiceException(HResult.E_FAIL, exception.Message);
             }
         }

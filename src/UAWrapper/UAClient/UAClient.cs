@@ -44,7 +44,7 @@ namespace UAWrapper.UAClient
             
             public override int GetHashCode()
             {   
-                return m_equalityComparer.GetHashCode();
+                return m_equalityComparer.GetHashCode(this);
             }
 
             public class EqualityComparer : IEqualityComparer<ConnectionId>
@@ -95,6 +95,7 @@ namespace UAWrapper.UAClient
             lock (this)
             {   
                 Connection connection = null;
+                Connection requestedConnection = null;
                 ConnectionId connectionId = null;
                 ClientSession clientSession = null;
 
@@ -124,7 +125,7 @@ namespace UAWrapper.UAClient
 
                     #region Create a Client Session
                 
-                    Connection requestedConnection = m_connections[connectionId];
+                    requestedConnection = m_connections[connectionId];
                     
                     configurationProvider.BuildRuntimeClientNamespaceTable(requestedConnection.ServerNamespaceTable);
                     
@@ -157,6 +158,12 @@ namespace UAWrapper.UAClient
                         if (clientSession != null && m_connectionIdBySession.ContainsKey(clientSession))
                         {
                             m_connectionIdBySession.Remove(clientSession);
+                        }
+
+                        // The connection was opened before the client session failed.
+                        if (requestedConnection != null)
+                        {
+                            requestedConnection.Close();
                         }
                     }
                 #endregion
